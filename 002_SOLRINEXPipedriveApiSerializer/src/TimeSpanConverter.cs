@@ -13,7 +13,6 @@ namespace SOLRINEX.PipedriveApi.Serializer
 
         public TimeSpanConverter()
         {
-            throw new Exception("Got to here <<TimeSpanConverter class");
         }
         public override void WriteJson(JsonWriter writer, TimeSpan? value, JsonSerializer serializer)
         {
