@@ -1,5 +1,4 @@
 using System;
-using static SOLRINEX.PipedriveApi.PD;
 
 namespace SOLRINEX.VeldaTro
 {

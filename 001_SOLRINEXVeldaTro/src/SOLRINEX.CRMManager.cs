@@ -11,7 +11,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Account = SOLRINEX.PipedriveApi.Account;
 using ACAccount = ActiveCampaignApi.ACAccount;
 using ACPipeline = ActiveCampaignApi.ACPipeline;
 using ACStage = ActiveCampaignApi.ACStage;
@@ -67,7 +66,7 @@ namespace SOLRINEX.VeldaTro
 
         /// <summary>
         /// All per-CRM configuration is fixed here from settings.CRMName. An unrecognised name only
-        /// sets the NotSelected resources and leaves the clients, URLs and filters unset.
+        /// sets the LocalResources resources and leaves the clients, URLs and filters unset.
         /// </summary>
         public CRMManager(VeldaTroSettings settings)
         {
@@ -101,7 +100,7 @@ namespace SOLRINEX.VeldaTro
                     // number, so Address3 comes out empty.
                     AddressGroupDefault = "<AddressGroups><AddressGroup><Name>*Account Main Address</Name><Entity>Account</Entity><Address1 Field=\"Address 1\">2</Address1><Address2 Field=\"Address 2\">3</Address2><Address3 Field=\" * **None * **\">***None***</Address3><City Field=\"City\">4</City><State Field=\"State / Province\">5</State><PostalCode Field=\"Postal Code\">6</PostalCode><Country Field=\"Country\">7</Country></AddressGroup></AddressGroups>";
                     DefaultSearchSelection = false;
-                    activityTimeType = ActivityTimeType.ActiveCampaign;
+                    activityTimeType = ActivityTimeType.DueDateAsDateTime;
                     ActivityDurationRequired = true;
                     _DealURL = "https://" + _AC_Account + ResourceManager.GetString("txtCRMURL") + "deals/";
                     _CompanyURL = "https://" + _AC_Account + ResourceManager.GetString("txtCRMURL") + "accounts/";
@@ -124,7 +123,7 @@ namespace SOLRINEX.VeldaTro
                     PinnedNotes = true;
                     AddressGroupDefault = "";
                     DefaultSearchSelection = true;
-                    activityTimeType = ActivityTimeType.Pipedrive;
+                    activityTimeType = ActivityTimeType.DueDateandDueTimeAsSeparate;
                     ActivityDurationRequired = false;
                     _PD_CompanyDomain = settings.Account;
                     // With no company domain, the open-in-browser URLs stay empty rather than
@@ -134,7 +133,7 @@ namespace SOLRINEX.VeldaTro
                     _ContactURL = _PD_CompanyDomain != "" ? "https://" + _PD_CompanyDomain + ResourceManager.GetString("txtCRMURL") + "person/" : "";
                     break;
                 default:
-                    ResourceManager = Resources.NotSelected.ResourceManager;
+                    ResourceManager = Resources.LocalResources.ResourceManager;
                     break;
             }
         }

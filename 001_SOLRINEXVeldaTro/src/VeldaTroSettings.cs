@@ -12,7 +12,7 @@ namespace SOLRINEX.VeldaTro
     public class VeldaTroSettings
     {
         private QuoteWerks.Application _QWApp;
-        private string _ProductName = NotSelected.txtAppName;
+        private string _ProductName = LocalResources.txtAppName;
 
         public VeldaTroSettings(QuoteWerks.Application QWApp)
         {
@@ -57,16 +57,13 @@ namespace SOLRINEX.VeldaTro
                         break;
                 }
                 this.CRMName = SOLRINEXComLib.QWHelpers.GetSettingsValue(doc, "Settings", "CRMName");
-                // An empty CRMName becomes "Pipedrive" and Account is then left unread. Otherwise
-                // the key is CRMName + "Account", for example "PipedriveAccount".
+                // An empty CRMName becomes "Pipedrive". The key is then CRMName + "Account", for
+                // example "PipedriveAccount".
                 if (this.CRMName == "")
                 {
                     this.CRMName = "Pipedrive";
                 }
-                else
-                {
-                    this.Account = SOLRINEXComLib.QWHelpers.GetSettingsValue(doc, "Settings", this.CRMName + "Account");
-                }
+                this.Account = SOLRINEXComLib.QWHelpers.GetSettingsValue(doc, "Settings", this.CRMName + "Account");
                 // Missing flags count as false.
                 string hasRemoteLicensesValue = SOLRINEXComLib.QWHelpers.GetSettingsValue(doc, "Settings", "HasRemoteLicenses");
                 this.HasRemoteLicenses = hasRemoteLicensesValue == "" ? false : Convert.ToBoolean(hasRemoteLicensesValue);
