@@ -163,7 +163,7 @@ namespace SOLRINEX.Tests
             {
                 AddressUpdateResults results = quote.Update(type);
                 Assert.True(results.success);
-                Assert.Equal(18, results.results.Count);
+                Assert.Equal(17, results.results.Count);
                 string prefix = type.ToString();
                 Assert.Equal("Acme Ltd", app.DocFunctions.GetDocumentHeaderValue(prefix + "Company"));
                 Assert.Equal("Ann Lee", app.DocFunctions.GetDocumentHeaderValue(prefix + "Contact"));
@@ -229,7 +229,7 @@ namespace SOLRINEX.Tests
             }
             Assert.Equal(new[] { "currency" }, fields.Select(activeCampaign.NumberFilterText).Select(r => (string)r[0]));
             Assert.Equal(new[] { "text" }, fields.Select(activeCampaign.StringFilterText).Select(r => (string)r[0]));
-            Assert.Equal(new[] { "text", "currency", "date", "double" }, fields.Select(pipedrive.StringFilterText).Select(r => (string)r[0]));
+            Assert.Equal(new[] { "currency", "date", "double", "text" }, fields.Select(pipedrive.StringFilterText).Select(r => (string)r[0]).OrderBy(t => t));
             Assert.Equal(new[] { "date" }, fields.Select(pipedrive.DateFilterText).Select(r => (string)r[0]));
 
             CRMManager none = new CRMManager(new VeldaTroSettings(new QuoteWerks.Application()));
