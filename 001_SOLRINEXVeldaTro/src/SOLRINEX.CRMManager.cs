@@ -641,8 +641,8 @@ namespace SOLRINEX.VeldaTro
 
                 var fieldValueService = new ACAccountFieldValueEntityService<ACAccountFieldValue>(ActiveCampaignClient);
                 var acFields = await fieldValueService.FindAsync(searchTerm, 0, 20);
-                // Unlike the Contact and Deal checks below, this emptiness test leaves out
-                // Country, so an account group with only a country is dropped.
+                // As in the Contact and Deal checks below, an address with only a country is
+                // kept.
                 foreach (DataRow r in addressGroupTable.Select($"Entity = 'Account'"))
                 {
                     QWAddress append = new QWAddress();
@@ -659,7 +659,7 @@ namespace SOLRINEX.VeldaTro
                     append.Fax = AccountFieldValue(acFields, r["FaxFieldKey"]);
                     append.FaxExt = AccountFieldValue(acFields, r["FaxExtFieldKey"]);
                     if (append.Address1 + append.Address2 + append.Address3 + append.City + append.PostalCode + 
-                        append.State + append.Phone + append.PhoneExt + append.Mobile + append.Fax + append.FaxExt != "")
+                        append.State + append.Country + append.Phone + append.PhoneExt + append.Mobile + append.Fax + append.FaxExt != "")
                     {
                         append.AddressType = "Account";
                         qwAddressList.Add(append);
@@ -1454,8 +1454,7 @@ namespace SOLRINEX.VeldaTro
         }
         /// <summary>
         /// Returns false for an empty list. The overall result is the AND of all three entity
-        /// results, so it is also false whenever any one entity has no mappings, even if every
-        /// update that was sent succeeded.
+        /// results; an entity with no mappings sends nothing and counts as succeeded.
         /// </summary>
         private async Task<bool> AC_UpdateMappedFields(List<Mapping> mappings, int AccountId, int ContactId, int DealId, CancellationToken cancellationToken)
         {
@@ -1465,9 +1464,9 @@ namespace SOLRINEX.VeldaTro
             List<Mapping> AccountMappings = mappings.Where(a => a.CRMEntity == "Account").ToList();
             List<Mapping> ContactMappings = mappings.Where(a => a.CRMEntity == "Contact").ToList();
             List<Mapping> DealMappings = mappings.Where(a => a.CRMEntity == "Deal").ToList();
-            bool AccountResult = false;
-            bool ContactResult = false;
-            bool DealResult = false;
+            bool AccountResult = true;
+            bool ContactResult = true;
+            bool DealResult = true;
             List<ACAccountFieldValue> customFields = new List<ACAccountFieldValue>();
             List<ACContactFieldValue> fieldValues = new List<ACContactFieldValue>();
             List<ACDealFieldValue> dealFieldValues = new List<ACDealFieldValue>();
@@ -1480,7 +1479,8 @@ namespace SOLRINEX.VeldaTro
                 // CRMKey must be a numeric field id. Int32.Parse throws on anything else, such as
                 // a built-in deal key.
                 acField.CustomFieldId = Int32.Parse(mapping.CRMKey);
-                acField.MultiValue = (mapping.CRMFieldType == "checkbox" || mapping.CRMFieldType == "multiline") ? true : false;
+                // Multi-value account fields (checkbox, multiselect) are sent as an array.
+                acField.MultiValue = (mapping.CRMFieldType == "checkbox" || mapping.CRMFieldType == "multiselect") ? true : false;
                 acField.FieldValue = FormatFieldValue(mapping);
                 customFields.Add(acField);
             }
@@ -1531,9 +1531,9 @@ namespace SOLRINEX.VeldaTro
                 }
                 else
                 {
-                    // Newlines are removed and quotes escaped with a backslash before the value is
-                    // sent.
-                    fValue.String = mapping.StringValue.Replace("\n", "").Replace("\"", "\\\"");
+                    // Newlines are removed before the value is sent; quotes are left to the JSON
+                    // writer, which escapes them itself.
+                    fValue.String = mapping.StringValue.Replace("\n", "");
                 }
                 field.FieldValue = fValue;
                 dealFieldValues.Add(field);
