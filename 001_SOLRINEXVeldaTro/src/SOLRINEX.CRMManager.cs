@@ -2151,6 +2151,7 @@ namespace SOLRINEX.VeldaTro
                 if (_Entity != m["CRMEntity"].ToString())
                 {
                     _Entity = m["CRMEntity"].ToString();
+                    JFields = null;
                     switch (_Entity)
                     {
                         case "Organization":
@@ -2159,8 +2160,7 @@ namespace SOLRINEX.VeldaTro
                                 var service = new OrganizationEntityService<Organization>(PipedriveClient);
                                 JFields = await service.GetJsonByID(CompanyId);
                                 // Only a success value of "True" keeps the payload. A failure or
-                                // an id of 0 leaves JFields null or stale. Note that a zero id
-                                // leaves the previous entity's JSON in place.
+                                // an id of 0 leaves JFields null, so the entity's rows read nothing.
                                 if ((string)JFields["success"] != "True")
                                 {
                                     JFields = null;
@@ -2255,13 +2255,12 @@ namespace SOLRINEX.VeldaTro
                     if (DateTime.TryParse((string)JFields["data"][m["CRMKey"]], out dval))
                     {
                         qWMapping.Action = m["Action"].ToString();
-                        // Dates are shown in long date format, and DataType is set to qwDecimal
-                        // here, not qwDate.
+                        // Dates are shown in long date format.
                         qWMapping.StringValue = dval.ToString("D");
                         qWMapping.DateValue = dval;
                         qWMapping.QuoteWerksField = m["QuoteWerksField"].ToString();
                         qWMapping.QuoteWerksLabel = m["QuoteWerksLabel"].ToString();
-                        qWMapping.DataType = qwType.qwDecimal;
+                        qWMapping.DataType = qwType.qwDate;
                         qWMapping.DecimalValue = 0;
                         return qWMapping;
                     }
@@ -2468,8 +2467,7 @@ namespace SOLRINEX.VeldaTro
         }
         /// <summary>
         /// Picks the parser by how complete the geocoding is. Any exception falls back to splitting
-        /// the raw text into 40-character lines. One character is skipped between lines, so a
-        /// character at position 40 or 80 is lost.
+        /// the raw text into 40-character lines, cut at 40 and 80.
         /// </summary>
         private QWAddress ParseAddress(AddressDetails addressDetails)
         {
@@ -2522,13 +2520,13 @@ namespace SOLRINEX.VeldaTro
                 else if (addressDetails.Address.Length < 80)
                 {
                     append.Address1 = addressDetails.Address.Substring(0, 40);
-                    append.Address2 = addressDetails.Address.Substring(41);
+                    append.Address2 = addressDetails.Address.Substring(40);
                 }
                 else
                 {
                     append.Address1 = addressDetails.Address.Substring(0, 40);
-                    append.Address2 = addressDetails.Address.Substring(41, 40);
-                    append.Address3 = addressDetails.Address.Substring(81);
+                    append.Address2 = addressDetails.Address.Substring(40, 40);
+                    append.Address3 = addressDetails.Address.Substring(80);
                 }
                 return append;
             }
@@ -2590,16 +2588,14 @@ namespace SOLRINEX.VeldaTro
         private QWAddress ParseNonGeoSynchedAddress(List<AddressPart> addressParts)
         {
             QWAddress qWAddress = new QWAddress();
-            // A sub-premise part is joined to the next part with "/". That next part also fills
-            // Address2, so it appears in both places.
+            // A sub-premise part is joined to the next part with "/" and the two count as one
+            // part, so each part is used once, in order.
             if (addressParts[0].AddressField == "SubPremise")
             {
-                qWAddress.Address1 = addressParts[0].Value + "/" + addressParts[1].Value;
+                addressParts[1].Value = addressParts[0].Value + "/" + addressParts[1].Value;
+                addressParts.RemoveAt(0);
             }
-            else
-            {
-                qWAddress.Address1 = addressParts[0].Value;
-            }
+            qWAddress.Address1 = addressParts[0].Value;
 
             if (addressParts.Count > 1)
             {
