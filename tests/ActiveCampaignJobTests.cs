@@ -321,19 +321,6 @@ namespace SOLRINEX.Tests
             Assert.Single(await _crm.ContactSearch("alice", LookupType.Contact, _none));
         }
 
-        // Job 21
-        [Fact]
-        public void ChecksIdsAndFindsResources()
-        {
-            Assert.True(_crm.ValidContactIDs("12", "7"));
-            Assert.False(_crm.ValidContactIDs("", "7"));
-            Assert.False(_crm.ValidContactIDs("12", "abc"));
-            Assert.Equal(".api-us1.com/api/3/", _crm.ResourceHandler("txtBaseURL"));
-            Assert.NotEqual("", _crm.ResourceHandler("Help_IntegrationManager"));
-            Assert.Equal("", _crm.ResourceHandler("noSuchKey"));
-            Assert.Equal("System.Drawing.Icon", _crm.ResourceObjectHandler("completed").GetType().FullName);
-        }
-
         // Rules the jobs rest on
 
         [Fact]

@@ -253,8 +253,18 @@ namespace SOLRINEX.Tests
             Assert.Null(crm.ResourceObjectHandler("noSuchKey"));
 
             CRMManager activeCampaign = Manager(new QuoteWerks.Application(), "ActiveCampaign", "acme");
+            Assert.True(activeCampaign.ValidContactIDs("12", "7"));
+            Assert.False(activeCampaign.ValidContactIDs("12", "abc"));
             Assert.IsType<System.Drawing.Icon>(activeCampaign.ResourceObjectHandler("melrorio"));
             Assert.Equal("Connected", activeCampaign.ResourceHandler("txtConnectedToCRM"));
+        }
+
+        [Fact]
+        public void DurationsRoundToTheNearestQuarterHour()
+        {
+            Assert.Equal(TimeSpan.FromMinutes(15), TimeSpan.FromMinutes(8).RoundToNearestMinutes(15));
+            Assert.Equal(TimeSpan.Zero, TimeSpan.FromMinutes(7).RoundToNearestMinutes(15));
+            Assert.Equal(TimeSpan.FromMinutes(75), new TimeSpan(1, 22, 30).RoundToNearestMinutes(15));
         }
     }
 }

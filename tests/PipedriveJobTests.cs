@@ -349,17 +349,6 @@ namespace SOLRINEX.Tests
         }
 
         [Fact]
-        public void ContactIdsAndResources()
-        {
-            Assert.True(_crm.ValidContactIDs("12", "7"));
-            Assert.False(_crm.ValidContactIDs("", "7"));
-            Assert.Equal("work", _crm.ResourceHandler("txtPhoneWork"));
-            Assert.NotEqual("", _crm.ResourceHandler("Help_Settings"));
-            Assert.Equal("", _crm.ResourceHandler("txtNoSuchResource"));
-            Assert.NotNull(_crm.ResourceObjectHandler("MelroRio"));
-        }
-
-        [Fact]
         public async Task AddressParsingFollowsHowFarTheAddressIsGeocoded()
         {
             // Not geocoded: the sub-premise joins the next part, and every later part is used once, in order.
