@@ -281,9 +281,9 @@ namespace SOLRINEX.Tests
         {
             var mappings = new List<Mapping> {
                 Map("Account", "9", "currency", qwType.qwDecimal, value: "1234.56"),
-                Map("Account", "8", "multiselect", qwType.qwString, value: "Retail,Finance"),
+                Map("Account", "8", "multiselect", qwType.qwString, value: "Retail, Finance"),
                 Map("Contact", "2", "checkbox", qwType.qwString, value: "Seals, Pumps"),
-                Map("Deal", "3", "multiselect", qwType.qwString, value: "Pumps,Valves"),
+                Map("Deal", "3", "multiselect", qwType.qwString, value: "Pumps, Valves"),
                 Map("Deal", "4", "text", qwType.qwString, value: "Ref \"A\"") };
 
             Assert.True(await _crm.UpdateMappedFieldsToCRM(mappings, 1, 1, 1, _none));

@@ -129,6 +129,10 @@ namespace SOLRINEX.Tests
             CRMManager pipedrive = Manager(pdApp, "Pipedrive", "acme");
             Assert.Equal(0, new AddressGroups(pdApp, pipedrive).AddressGroupTable.Rows.Count);
 
+            // A fresh install: nothing stored and no CRM chosen gives an empty table.
+            QuoteWerks.Application freshApp = new QuoteWerks.Application();
+            Assert.Equal(0, new AddressGroups(freshApp, new CRMManager(new VeldaTroSettings(freshApp))).AddressGroupTable.Rows.Count);
+
             pdApp.SystemSettingWrite("VeldaTro", "AddressGroups",
                 "<AddressGroups><AddressGroup><Name>Site</Name><Entity>Organization</Entity><Address1 Field=\"Site Street\">k1</Address1>" +
                 "<City Field=\"Site Town\">k2</City></AddressGroup><AddressGroup><Name>Old</Name><Entity>Person</Entity></AddressGroup></AddressGroups>");

@@ -160,6 +160,12 @@ namespace SOLRINEX.Tests
             Assert.Equal("jane@harbour.example", byCompany[0].PrimaryEmail);
             Assert.Equal("03 9000 1111", byCompany[0].PrimaryPhone);
 
+            // An organization with no people is still found, with no contact.
+            ContactSearchResult acme = Assert.Single(await _crm.ContactSearch("acme", LookupType.Company, _none));
+            Assert.Equal(4, acme.CompanyId);
+            Assert.Equal("Acme US", acme.CompanyName);
+            Assert.Equal(0, acme.ContactId);
+
             ContactSearchResult sam = Assert.Single(await _crm.ContactSearch("sam", LookupType.Contact, _none));
             Assert.Equal(3, sam.ContactId);
             Assert.Equal(0, sam.CompanyId);

@@ -134,6 +134,7 @@ namespace SOLRINEX.VeldaTro
                     break;
                 default:
                     ResourceManager = Resources.LocalResources.ResourceManager;
+                    AddressGroupDefault = "";
                     break;
             }
         }
@@ -1526,8 +1527,8 @@ namespace SOLRINEX.VeldaTro
                 FieldValue fValue = new FieldValue();
                 if ((mapping.CRMFieldType == "checkbox") || (mapping.CRMFieldType == "multiselect"))
                 {
-                    // Split on a bare comma, so "a, b" keeps a leading space on "b".
-                    fValue.StringArray = mapping.StringValue.Split(',');
+                    // The space left after each comma is removed, so "a, b" gives "a" and "b".
+                    fValue.StringArray = mapping.StringValue.Replace(", ", ",").Split(',');
                 }
                 else
                 {
@@ -1557,7 +1558,7 @@ namespace SOLRINEX.VeldaTro
                 case "listbox":
                 case "checkbox":
                 case "multiselect":
-                    return new List<string>(mappedField.StringValue.Split(','));
+                    return new List<string>(mappedField.StringValue.Replace(", ", ",").Split(','));
                 case "currency":
                     decimal dval;
                     if (decimal.TryParse(mappedField.StringValue, out dval))

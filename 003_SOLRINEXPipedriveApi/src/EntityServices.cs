@@ -79,8 +79,7 @@ namespace SOLRINEX.PipedriveApi.EntityServices
 
         public async Task<IReadOnlyList<T>> ListAinB(int orgId, int start, int limit)
         {
-            return await Client.GetDataAsync<List<T>>($"organizations/{orgId}/persons", PipedriveClient.Query("start", start) + PipedriveClient.Query("limit", limit)).ConfigureAwait(false)
-                ?? new List<T>();
+            return await Client.GetDataAsync<List<T>>($"organizations/{orgId}/persons", PipedriveClient.Query("start", start) + PipedriveClient.Query("limit", limit)).ConfigureAwait(false);
         }
     }
 
