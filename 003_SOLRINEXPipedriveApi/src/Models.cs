@@ -132,22 +132,13 @@ namespace SOLRINEX.PipedriveApi
         public DateTime? expected_close_date { get; set; }
     }
 
-    public class EditedDeal
+    public class EditedDeal : NewDeal
     {
         [JsonIgnore]
         public int id { get; set; }
-        public string title { get; set; }
-        public decimal? value { get; set; }
         [JsonProperty("currency")]
         public string Currency { get; set; }
         public string status { get; set; }
-        public int? pipeline_id { get; set; }
-        public int stage_id { get; set; }
-        public int? org_id { get; set; }
-        public int? person_id { get; set; }
-        public int? probability { get; set; }
-        [JsonConverter(typeof(DateOnlyConverter))]
-        public DateTime? expected_close_date { get; set; }
     }
 
     public class Pipeline
@@ -195,21 +186,10 @@ namespace SOLRINEX.PipedriveApi
         public bool active_flag { get; set; }
     }
 
-    public class EditedActivity
+    public class EditedActivity : NewActivity
     {
         [JsonIgnore]
         public int id { get; set; }
-        public string subject { get; set; }
-        public string type { get; set; }
-        public string due_date { get; set; }
-        public string due_time { get; set; }
-        [JsonConverter(typeof(TimeSpanConverter))]
-        public TimeSpan? duration { get; set; }
-        [JsonConverter(typeof(NumberBooleanConverter))]
-        public bool? done { get; set; }
-        public string note { get; set; }
-        public int? user_id { get; set; }
-        public bool active_flag { get; set; }
     }
 
     public class ActivityType
