@@ -65,7 +65,8 @@ namespace SOLRINEX.Tests
             { "id": 2, "title": "Harbour spares", "value": 800, "currency": "AUD", "status": "open", "pipeline_id": 1, "stage_id": 1, "org_id": 1, "person_id": null, "user_id": 1 },
             { "id": 3, "title": "Tom's refresh", "value": 5400, "currency": "AUD", "status": "open", "pipeline_id": 1, "stage_id": 2, "org_id": 1, "person_id": 2, "user_id": 2 },
             { "id": 4, "title": "Harbour 2023", "value": 9900, "currency": "AUD", "status": "won", "pipeline_id": 1, "stage_id": 2, "org_id": 1, "person_id": 1, "user_id": 1 },
-            { "id": 5, "title": "Maple licences", "value": 30000, "currency": "CAD", "status": "open", "pipeline_id": 2, "stage_id": 3, "org_id": 3, "person_id": 1, "user_id": 1 }
+            { "id": 5, "title": "Maple licences", "value": 30000, "currency": "CAD", "status": "open", "pipeline_id": 2, "stage_id": 3, "org_id": 3, "person_id": 1, "user_id": 1 },
+            { "id": 6, "title": "Jane's own", "value": 700, "currency": "AUD", "status": "open", "pipeline_id": 1, "stage_id": 1, "org_id": null, "person_id": 1, "user_id": 1 }
           ],
           "activityTypes": [ { "id": 1, "name": "Call", "key_string": "call" }, { "id": 2, "name": "Meeting", "key_string": "meeting" } ],
           "activities": [
@@ -177,15 +178,18 @@ namespace SOLRINEX.Tests
         {
             // Open deals of the organization for Jane or for nobody, then Jane's elsewhere; Tom's and won ones are left out.
             List<DealOpportunity> open = await _crm.GetDealsOpps(1, 1, _none);
-            Assert.Equal(new[] { 1, 2, 5 }, open.Select(d => d.Id));
+            Assert.Equal(new[] { 1, 2, 5, 6 }, open.Select(d => d.Id));
             Assert.All(open, d => Assert.Equal(1, d.ContactId));
+            Assert.Equal(new int?[] { 1, 1, 3, 0 }, open.Select(d => d.CompanyId));
+            DealOpportunity spares = await _crm.GetDealOppById(2, _none);
+            Assert.Equal(((int?)1, (int?)0), (spares.CompanyId, spares.ContactId));
 
             DealOpportunity deal = await _crm.AddDealOpp(new DealOpportunity
             {
                 Title = "Harbour extension", CompanyId = 1, ContactId = 1, PipelineId = 1, StageId = 1, Value = 1500m,
                 ExpectedCloseDate = new DateTime(2030, 3, 31)
             }, _none);
-            Assert.True(deal.Id > 5);
+            Assert.True(deal.Id > 6);
             Assert.Equal(1, deal.UserId);
             Assert.Equal($"acme+deal{deal.Id}@pipedrivemail.com", deal.cc_email);
 

@@ -1731,8 +1731,7 @@ namespace SOLRINEX.VeldaTro
         private DealOpportunity PD_AssignDealFields(Deal d, int ContactId)
         {
             DealOpportunity append = new DealOpportunity();
-            // Throws when the deal has no organization.
-            append.CompanyId = (int)d.org_id;
+            append.CompanyId = (d.org_id == null) ? 0 : d.org_id.Id;
             append.Id = d.id;
             append.Value = d.value;
             append.Title = d.title;
@@ -1756,9 +1755,8 @@ namespace SOLRINEX.VeldaTro
             append.Value = pdDeal.value;
             append.PipelineId = pdDeal.pipeline_id;
             append.StageId = pdDeal.stage_id;
-            append.CompanyId = (int)pdDeal.org_id;
-            // Throws when the deal has no organization or person.
-            append.ContactId = (int)pdDeal.person_id;
+            append.CompanyId = (pdDeal.org_id == null) ? 0 : pdDeal.org_id.Id;
+            append.ContactId = (pdDeal.person_id == null) ? 0 : pdDeal.person_id.Id;
             append.Probability = pdDeal.probability;
             append.UserId = (int)pdDeal.UserId.Id;
             append.Currency = pdDeal.Currency.ToUpper();

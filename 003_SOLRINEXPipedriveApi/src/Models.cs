@@ -75,7 +75,6 @@ namespace SOLRINEX.PipedriveApi
         public int Id { get; set; }
 
         public static explicit operator PersonId(int id) => new PersonId { Id = id };
-        public static explicit operator int(PersonId personId) => personId.Id;
         public static bool operator ==(PersonId a, PersonId b) => ReferenceEquals(a, b) || (!(a is null) && !(b is null) && a.Id == b.Id);
         public static bool operator !=(PersonId a, PersonId b) => !(a == b);
         public override bool Equals(object obj) => obj is PersonId other && other.Id == Id;
@@ -88,7 +87,6 @@ namespace SOLRINEX.PipedriveApi
         [JsonProperty("value")]
         public int Id { get; set; }
 
-        public static explicit operator int(OrgId orgId) => orgId.Id;
     }
 
     // A deal's user_id: Pipedrive answers {"id":..,"name":..,"value":id}.
