@@ -61,7 +61,7 @@ namespace SOLRINEX.Tests
             QuoteWerks.Application app = new QuoteWerks.Application();
             app.SystemSettingWrite("Better CRM", "Settings",
                 "<Settings><SingleButtonAdd>False</SingleButtonAdd><TaxHandling>IncludeTax</TaxHandling>" +
-                "<DealValueSetting>CustomField</DealValueSetting><CRMName></CRMName><PipedriveAccount>acme</PipedriveAccount></Settings>");
+                "<DealValueSetting>CustomField</DealValueSetting><CRMName></CRMName><Account>acme</Account></Settings>");
             VeldaTroSettings settings = new VeldaTroSettings(app);
             Assert.Equal(DealValueSettingValue.IncludeTax, settings.DealValueSetting);
             Assert.Equal("Pipedrive", settings.CRMName);
@@ -69,13 +69,12 @@ namespace SOLRINEX.Tests
             Assert.False(settings.EventCreation);
             Assert.Empty(settings.Events);
 
-            // Saved with no CRM name, the account lands under "Account" and the reloaded Pipedrive
-            // settings have an empty company domain, so the open-in-browser links stay empty.
+            // Saved with no CRM name, the account lands under "Account" and is read back as the
+            // Pipedrive company domain of the open-in-browser links.
             QuoteWerks.Application empty = new QuoteWerks.Application();
             CRMManager crm = Manager(empty, "", "acme");
             Assert.Equal("Pipedrive", crm.CRMName);
-            Assert.Equal("", crm.OpenDealURL);
-            Assert.Equal("", crm.OpenCompanyURL);
+            Assert.Equal("https://acme.pipedrive.com/deal/", crm.OpenDealURL);
         }
 
         [Fact]

@@ -57,13 +57,13 @@ namespace SOLRINEX.VeldaTro
                         break;
                 }
                 this.CRMName = SOLRINEXComLib.QWHelpers.GetSettingsValue(doc, "Settings", "CRMName");
-                // An empty CRMName becomes "Pipedrive". The key is then CRMName + "Account", for
-                // example "PipedriveAccount".
+                // Account is read under the key Save wrote, CRMName + "Account" ("PipedriveAccount",
+                // or just "Account" when no CRM was named). An empty CRMName then becomes "Pipedrive".
+                this.Account = SOLRINEXComLib.QWHelpers.GetSettingsValue(doc, "Settings", this.CRMName + "Account");
                 if (this.CRMName == "")
                 {
                     this.CRMName = "Pipedrive";
                 }
-                this.Account = SOLRINEXComLib.QWHelpers.GetSettingsValue(doc, "Settings", this.CRMName + "Account");
                 // Missing flags count as false.
                 string hasRemoteLicensesValue = SOLRINEXComLib.QWHelpers.GetSettingsValue(doc, "Settings", "HasRemoteLicenses");
                 this.HasRemoteLicenses = hasRemoteLicensesValue == "" ? false : Convert.ToBoolean(hasRemoteLicensesValue);
