@@ -9,10 +9,17 @@ using Xunit;
 
 namespace SOLRINEX.Tests
 {
+    [CollectionDefinition("Local time", DisableParallelization = true)]
+    public class LocalTimeCollection
+    {
+    }
+
     /// <summary>
     /// CRMManager's Pipedrive jobs, end to end through the 003 library against the Pipedrive
-    /// stand-in, started in-process with the small data below.
+    /// stand-in, started in-process with the small data below. They run west of UTC (Mono reads
+    /// the zone from TZ), alone, so that no other test sees the changed zone.
     /// </summary>
+    [Collection("Local time")]
     public class PipedriveJobTests : IDisposable
     {
         private const string Token = "test-token";
@@ -102,9 +109,12 @@ namespace SOLRINEX.Tests
         private readonly QuoteWerks.Application _app = new QuoteWerks.Application();
         private readonly PipedriveStandIn _server = new PipedriveStandIn(Token, Data);
         private readonly CRMManager _crm;
+        private readonly string _zone = Environment.GetEnvironmentVariable("TZ");
 
         public PipedriveJobTests()
         {
+            Environment.SetEnvironmentVariable("TZ", "America/Chicago");
+            TimeZoneInfo.ClearCachedData();
             VeldaTroSettings settings = new VeldaTroSettings(_app);
             settings.CRMName = "Pipedrive";
             settings.Account = "acme";
@@ -116,6 +126,8 @@ namespace SOLRINEX.Tests
         public void Dispose()
         {
             _server.Dispose();
+            Environment.SetEnvironmentVariable("TZ", _zone);
+            TimeZoneInfo.ClearCachedData();
         }
 
         private async Task<QWAddress> OrganizationAddress(int orgId)
@@ -248,6 +260,10 @@ namespace SOLRINEX.Tests
                 Type = "Call", Title = "Follow up", DueDate = due, DueTimeSet = true, duration = TimeSpan.FromMinutes(45), DealId = 1
             }, _none);
             Assert.Equal(new[] { "Site visit", "Follow up" }, (await _crm.GetActivitiesForDeal(1, _none)).Select(a => a.Title));
+            // A due date with no due time is a calendar day, the same west of UTC.
+            Assert.Equal(new DateTime(2024, 6, 10), (await _crm.GetActivitiesForDeal(1, _none))[0].DueDate);
+            Activity visit = await _crm.GetActivity(1, _none);
+            Assert.Equal((new DateTime(2024, 6, 10), false), (visit.DueDate, visit.DueTimeSet));
 
             Activity read = await _crm.GetActivity(id, _none);
             Assert.Equal(("call", due, true, TimeSpan.FromMinutes(45), false), (read.Type, read.DueDate, read.DueTimeSet, read.duration, read.Done));

@@ -1889,12 +1889,11 @@ namespace SOLRINEX.VeldaTro
                         if (activity.due_time != null)
                         {
                             TimeSpan dueTime = (TimeSpan)activity.due_time;
-                            // Due date plus due time is converted to local time. The ToLocalTime
-                            // on the next line runs on a value whose Kind is already Local, so it
-                            // leaves it unchanged. With no due time only the date is converted.
+                            // Due date plus due time (UTC) is converted to local time. With no due
+                            // time the date is a calendar day and is kept as it is.
                             dueDateTime = dueDateTime.Add(dueTime).ToLocalTime();
                         }
-                        tgActivity.DueDate = dueDateTime.ToLocalTime();
+                        tgActivity.DueDate = dueDateTime;
                     }
                     tgActivity.Type = activity.type;
                     tgActivity.Done = activity.done;
@@ -2004,7 +2003,7 @@ namespace SOLRINEX.VeldaTro
                     dueDateTime = dueDateTime.Add(dueTime).ToLocalTime();
                     Result.DueTimeSet = true;
                 }
-                Result.DueDate = dueDateTime.ToLocalTime();
+                Result.DueDate = dueDateTime;
             }
             Result.duration = activity.duration;
             return Result;
