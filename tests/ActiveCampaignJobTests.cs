@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -293,6 +294,11 @@ namespace SOLRINEX.Tests
             Assert.Equal("||Seals||Pumps||", (string)Stored("fieldValues", "contact", 1, "field", 2));
             Assert.Equal(new[] { "Pumps", "Valves" }, Stored("dealCustomFieldData", "dealId", 1, "customFieldId", 3).Select(v => (string)v));
             Assert.Equal("Ref \"A\"", (string)Stored("dealCustomFieldData", "dealId", 1, "customFieldId", 4));
+
+            // Where the culture writes a decimal comma, the cents are still sent whole.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Assert.True(await _crm.UpdateMappedFieldsToCRM(new List<Mapping> { Map("Account", "9", "currency", qwType.qwDecimal, value: "99,995") }, 1, 1, 1, _none));
+            Assert.Equal("9999", (string)Stored("accountCustomFieldData", "accountId", 1, "customFieldId", 9));
         }
 
         // Job 19

@@ -1549,7 +1549,7 @@ namespace SOLRINEX.VeldaTro
         /// <summary>
         /// Currency is sent in cents with the fraction dropped. For example, "12.345" gives 1234.5,
         /// which becomes "1234". A value that does not parse sends an empty list. Parsing uses the
-        /// current culture.
+        /// current culture; the cents are written in the invariant one.
         /// </summary>
         private List<string> FormatFieldValue(Mapping mappedField)
         {
@@ -1563,7 +1563,7 @@ namespace SOLRINEX.VeldaTro
                     decimal dval;
                     if (decimal.TryParse(mappedField.StringValue, out dval))
                     {
-                        string sval = (dval * 100).ToString();
+                        string sval = (dval * 100).ToString(CultureInfo.InvariantCulture);
                         return new List<string>() { sval.IndexOf('.') >= 0 ? sval.Substring(0, sval.IndexOf('.')) : sval };
                     }
                     return new List<string>();
