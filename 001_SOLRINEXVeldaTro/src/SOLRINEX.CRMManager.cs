@@ -578,9 +578,8 @@ namespace SOLRINEX.VeldaTro
             return user.Id;
         }
         /// <summary>
-        /// Returns at most the first 20 matches (offset 0, limit 20). Any failure, including a
-        /// contact without an Orgid, which makes Orgid.Value throw, returns whatever was collected
-        /// so far instead of an error.
+        /// Returns at most the first 20 matches (offset 0, limit 20). A contact without an Orgid
+        /// has company 0. Any failure returns whatever was collected so far instead of an error.
         /// </summary>
         private async Task<List<ContactSearchResult>> AC_SearchByContact(string SearchField)
         {
@@ -596,7 +595,7 @@ namespace SOLRINEX.VeldaTro
                     foreach (ACContact c in contactSearchResults)
                     {
                         var result = new ContactSearchResult();
-                        result.CompanyId = Int32.Parse(c.Orgid.Value.ToString());
+                        result.CompanyId = (c.Orgid == null) ? 0 : c.Orgid.Value;
                         result.CompanyName = c.OrgName;
                         result.ContactName = c.FirstName + " " + c.LastName;
                         result.ContactId = Int32.Parse(c.Id.ToString());
