@@ -1479,8 +1479,9 @@ namespace SOLRINEX.VeldaTro
                 // CRMKey must be a numeric field id. Int32.Parse throws on anything else, such as
                 // a built-in deal key.
                 acField.CustomFieldId = Int32.Parse(mapping.CRMKey);
-                // Multi-value account fields (checkbox, multiselect) are sent as an array.
-                acField.MultiValue = (mapping.CRMFieldType == "checkbox" || mapping.CRMFieldType == "multiselect") ? true : false;
+                // Multi-value account fields (listbox, checkbox, multiselect) are sent as an array,
+                // as FormatFieldValue lists them.
+                acField.MultiValue = (mapping.CRMFieldType == "listbox" || mapping.CRMFieldType == "checkbox" || mapping.CRMFieldType == "multiselect") ? true : false;
                 acField.FieldValue = FormatFieldValue(mapping);
                 customFields.Add(acField);
             }
