@@ -2650,7 +2650,7 @@ namespace SOLRINEX.VeldaTro
                     // Stops at the first blank part, so parts after it are not matched.
                     break;
                 }
-                else if (addressDetails.StreetNumber != "" && p.Value.IndexOf(addressDetails.StreetNumber) != -1)
+                else if (addressDetails.StreetNumber != "" && addressDetails.StreetNumber != null && p.Value.IndexOf(addressDetails.StreetNumber) != -1)
                 {
                     p.AddressField = "AddressLine1";
                     qWAddress.Address1 += p.Value;
@@ -2686,14 +2686,14 @@ namespace SOLRINEX.VeldaTro
                     p.AddressField = "Country";
                     qWAddress.Country = p.Value;
                 }
-                else if (addressDetails.Locality != "" && p.Value.IndexOf(addressDetails.Locality) != -1)
+                else if (addressDetails.Locality != "" && addressDetails.Locality != null && p.Value.IndexOf(addressDetails.Locality) != -1)
                 {
                     p.AddressField = "CityStatePostCode";
                     qWAddress.City = addressDetails.Locality;
                     qWAddress.State = GetStateCode(addressDetails.AdminAreaLevel1);
                     qWAddress.PostalCode = addressDetails.PostalCode;
                 }
-                else if (addressDetails.PostalCode != "" && p.Value.IndexOf(addressDetails.PostalCode) != -1)
+                else if (addressDetails.PostalCode != "" && addressDetails.PostalCode != null && p.Value.IndexOf(addressDetails.PostalCode) != -1)
                 {
                     // A postcode part at least four characters longer than the postcode is taken
                     // to hold the city as well. Otherwise it holds only the state and postcode.
