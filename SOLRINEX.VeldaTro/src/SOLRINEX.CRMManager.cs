@@ -987,11 +987,10 @@ namespace SOLRINEX.VeldaTro
         }
         /// <summary>
         /// Returns null for an empty value or one that cannot be parsed as the mapped DataType.
-        /// Despite its name, uploadphasefailed is true on success.
         /// </summary>
         private Mapping AC_GetMapping(DataRow m, string stringValue, string Entity)
         {
-            bool uploadphasefailed = true;
+            bool valueParsed = true;
             Mapping append = new Mapping();
             append.StringValue = stringValue;
             if (append.StringValue != "")
@@ -1024,7 +1023,7 @@ namespace SOLRINEX.VeldaTro
                         }
                         else
                         {
-                            uploadphasefailed = false;
+                            valueParsed = false;
                         }
                         break;
                     case qwType.qwDate:
@@ -1036,11 +1035,11 @@ namespace SOLRINEX.VeldaTro
                         }
                         else
                         {
-                            uploadphasefailed = false;
+                            valueParsed = false;
                         }
                         break;
                 }
-                if (uploadphasefailed)
+                if (valueParsed)
                 {
                     return append;
                 }
@@ -1090,8 +1089,8 @@ namespace SOLRINEX.VeldaTro
         private async Task<List<Pipeline>> AC_GetAllPipelines(CancellationToken cancellationToken)
         {
             ActiveCampaignClient.SetCancellationToken(cancellationToken);
-            var writeService = new ACPipelineEntityService<ACPipeline>(ActiveCampaignClient);
-            IReadOnlyCollection<ACPipeline> pipelines = await writeService.GetAll();
+            var service = new ACPipelineEntityService<ACPipeline>(ActiveCampaignClient);
+            IReadOnlyCollection<ACPipeline> pipelines = await service.GetAll();
             List<Pipeline> result = new List<Pipeline>();
             foreach (ACPipeline p in pipelines)
             {
@@ -1107,8 +1106,8 @@ namespace SOLRINEX.VeldaTro
         private async Task<List<Stage>> AC_GetStagesForPipeline(int PipelineId, CancellationToken cancellationToken)
         {
             ActiveCampaignClient.SetCancellationToken(cancellationToken);
-            var writeService = new ACStageEntityService<ACStage>(ActiveCampaignClient);
-            IReadOnlyCollection<ACStage> stages = await writeService.GetStagesForPipeline(PipelineId);
+            var service = new ACStageEntityService<ACStage>(ActiveCampaignClient);
+            IReadOnlyCollection<ACStage> stages = await service.GetStagesForPipeline(PipelineId);
             List<Stage> result = new List<Stage>();
             foreach (ACStage s in stages)
             {
@@ -1200,8 +1199,8 @@ namespace SOLRINEX.VeldaTro
         private async Task<List<ActivityType>> AC_GetTaskTypes(CancellationToken cancellationToken)
         {
             ActiveCampaignClient.SetCancellationToken(cancellationToken);
-            var writeService = new ACTaskTypeEntityService<ACTaskType>(ActiveCampaignClient);
-            IReadOnlyCollection<ACTaskType> tasktypes = await writeService.GetAll();
+            var service = new ACTaskTypeEntityService<ACTaskType>(ActiveCampaignClient);
+            IReadOnlyCollection<ACTaskType> tasktypes = await service.GetAll();
             List<ActivityType> result = new List<ActivityType>();
             foreach (ACTaskType t in tasktypes)
             {
@@ -1541,8 +1540,8 @@ namespace SOLRINEX.VeldaTro
             }
             if (DealMappings.Count > 0)
             {
-                var fieldValueSevice = new ACDealFieldValueEntityService<ACDealFieldValue>(ActiveCampaignClient);
-                DealResult = await fieldValueSevice.BulkCreate(DealId, dealFieldValues);
+                var fieldValueService = new ACDealFieldValueEntityService<ACDealFieldValue>(ActiveCampaignClient);
+                DealResult = await fieldValueService.BulkCreate(DealId, dealFieldValues);
             }
             return AccountResult && ContactResult && DealResult;
         }
@@ -1839,8 +1838,8 @@ namespace SOLRINEX.VeldaTro
         private async Task<List<Pipeline>> PD_GetAllPipelines(CancellationToken cancellationToken)
         {
             PipedriveClient.SetCancellationToken(cancellationToken);
-            var writeService = new PipelineEntityService<SOLRINEX.PipedriveApi.Pipeline>(PipedriveClient);
-            IReadOnlyCollection<SOLRINEX.PipedriveApi.Pipeline> pipelines = await writeService.GetAll();
+            var service = new PipelineEntityService<SOLRINEX.PipedriveApi.Pipeline>(PipedriveClient);
+            IReadOnlyCollection<SOLRINEX.PipedriveApi.Pipeline> pipelines = await service.GetAll();
             List<Pipeline> result = new List<Pipeline>();
             foreach (SOLRINEX.PipedriveApi.Pipeline p in pipelines)
             {
@@ -1856,8 +1855,8 @@ namespace SOLRINEX.VeldaTro
         private async Task<List<Stage>> PD_GetStagesForPipeline(int PipelineId, CancellationToken cancellationToken)
         {
             PipedriveClient.SetCancellationToken(cancellationToken);
-            var writeService = new StageEntityService<SOLRINEX.PipedriveApi.Stage>(PipedriveClient);
-            IReadOnlyCollection<SOLRINEX.PipedriveApi.Stage> pstages = await writeService.GetStagesForPipeline(PipelineId);
+            var service = new StageEntityService<SOLRINEX.PipedriveApi.Stage>(PipedriveClient);
+            IReadOnlyCollection<SOLRINEX.PipedriveApi.Stage> pstages = await service.GetStagesForPipeline(PipelineId);
             List<Stage> result = new List<Stage>();
             foreach (SOLRINEX.PipedriveApi.Stage s in pstages)
             {
@@ -2139,18 +2138,18 @@ namespace SOLRINEX.VeldaTro
         {
             PipedriveClient.SetCancellationToken(cancellationToken);
             List<Mapping> result = new List<Mapping>();
-            string _Entity = "";
+            string entity = "";
             JObject JFields = null;
             // Rows are sorted by entity so that each entity's JSON is fetched once. JFields is
             // reused for every row until the entity changes.
             var Mappings = dlm.MappingTable.Select("Action like 'Retrieve%'").OrderBy(e => e["CRMEntity"]).ToArray();
             foreach (DataRow m in Mappings)
             {
-                if (_Entity != m["CRMEntity"].ToString())
+                if (entity != m["CRMEntity"].ToString())
                 {
-                    _Entity = m["CRMEntity"].ToString();
+                    entity = m["CRMEntity"].ToString();
                     JFields = null;
-                    switch (_Entity)
+                    switch (entity)
                     {
                         case "Organization":
                             if (CompanyId != 0)
