@@ -258,8 +258,7 @@ namespace SOLRINEX.VeldaTro
         /// </summary>
         public async Task<bool> ConnectionOK()
         {
-            int users = 0;
-            users = await NumberOfCRMUsers();
+            int users = await NumberOfCRMUsers();
             if (users != 0)
             {
                 if (CRM == ConnectedCRM.ActiveCampaign)
@@ -598,7 +597,7 @@ namespace SOLRINEX.VeldaTro
                         result.CompanyId = (c.Orgid == null) ? 0 : c.Orgid.Value;
                         result.CompanyName = c.OrgName;
                         result.ContactName = c.FirstName + " " + c.LastName;
-                        result.ContactId = Int32.Parse(c.Id.ToString());
+                        result.ContactId = c.Id;
                         result.PrimaryEmail = c.Email;
                         result.PrimaryPhone = c.Phone;
                         results.Add(result);
@@ -635,8 +634,7 @@ namespace SOLRINEX.VeldaTro
             List<QWAddress> qwAddressList = new List<QWAddress>();
             try
             {
-                DataTable addressGroupTable = new DataTable();
-                addressGroupTable = addressGroups.AddressGroupTable;
+                DataTable addressGroupTable = addressGroups.AddressGroupTable;
                 SearchTerm searchTerm = new SearchTerm("filters[customerAccountId]", AccountId.ToString());
 
                 var fieldValueService = new ACAccountFieldValueEntityService<ACAccountFieldValue>(ActiveCampaignClient);
@@ -736,10 +734,9 @@ namespace SOLRINEX.VeldaTro
         private string AccountFieldValue(IReadOnlyList<ACAccountFieldValue> customFields, object fieldKey)
         {
             long fieldId;
-            ACAccountFieldValue acField = new ACAccountFieldValue();
             if (long.TryParse(fieldKey.ToString(), out fieldId))
             {
-                acField = customFields.Where(a => a.CustomFieldId == fieldId).FirstOrDefault();
+                var acField = customFields.Where(a => a.CustomFieldId == fieldId).FirstOrDefault();
                 if (acField != null)
                 {
                     return string.Join(", ",acField.FieldValue);
@@ -755,10 +752,9 @@ namespace SOLRINEX.VeldaTro
         private string ContactFieldValue(List<ACContactFieldValue> customFields, object fieldKey)
         { 
             long fieldId;
-            ACContactFieldValue acField = new ACContactFieldValue();
             if (long.TryParse(fieldKey.ToString(),out fieldId))
             {
-                acField = customFields.Where(a => a.Field == fieldId).FirstOrDefault();
+                var acField = customFields.Where(a => a.Field == fieldId).FirstOrDefault();
                 if (acField != null)
                 {
                     if (acField.Value.String != null && acField.Value.String.StartsWith("||"))
@@ -800,10 +796,9 @@ namespace SOLRINEX.VeldaTro
         private string DealFieldValue(IReadOnlyList<ACDealFieldValue> customFields, object fieldKey)
         {
             long fieldId;
-            ACDealFieldValue acField = new ACDealFieldValue();
             if (long.TryParse(fieldKey.ToString(), out fieldId))
             {
-                acField = customFields.Where(a => a.CustomFieldId == fieldId).FirstOrDefault();
+                var acField = customFields.Where(a => a.CustomFieldId == fieldId).FirstOrDefault();
                 if (acField != null)
                 {
                     if (acField.FieldValue.String != null)
@@ -863,8 +858,7 @@ namespace SOLRINEX.VeldaTro
             List<Field> fields = new List<Field>();
 
             var Orgservice = new ACAccountFieldEntityService<ACAccountField>(ActiveCampaignClient);
-            IReadOnlyList<ACAccountField> OrgFields = new List<ACAccountField>();
-            OrgFields = await Orgservice.GetAllAsync();
+            IReadOnlyList<ACAccountField> OrgFields = await Orgservice.GetAllAsync();
             foreach (ACAccountField f in OrgFields)
             {
                 Field append = new Field();
@@ -877,8 +871,7 @@ namespace SOLRINEX.VeldaTro
             }
 
             var Contactservice = new ACContactFieldEntityService<ACContactField>(ActiveCampaignClient);
-            IReadOnlyList<ACContactField> ContactFields = new List<ACContactField>();
-            ContactFields = await Contactservice.GetAllAsync();
+            IReadOnlyList<ACContactField> ContactFields = await Contactservice.GetAllAsync();
             foreach(ACContactField f in ContactFields)
             {
                 Field append = new Field();
@@ -899,8 +892,7 @@ namespace SOLRINEX.VeldaTro
             fields.Add(new Field("Deal", "currency", "Currency", "text", false, false));
 
             var Dealservice = new ACDealFieldEntityService<ACDealField>(ActiveCampaignClient);
-            IReadOnlyList<ACDealField> DealFields = new List<ACDealField>();
-            DealFields = await Dealservice.GetAllAsync();
+            IReadOnlyList<ACDealField> DealFields = await Dealservice.GetAllAsync();
             foreach (ACDealField f in DealFields)
             {
                 Field append = new Field();
@@ -1123,15 +1115,14 @@ namespace SOLRINEX.VeldaTro
         {
             // Currency is converted to cents, and any fraction of a cent is truncated. For
             // example, 12.345 becomes 1234.
-            int val100 = 100;
             ACDeal newDeal = new ACDeal();
             newDeal.Title = dealOpportunity.Title;
             // A null pipeline or account or contact is sent as 0.
-            newDeal.Group = (dealOpportunity.PipelineId == null) ? 0 : dealOpportunity.PipelineId ?? default(int);
+            newDeal.Group = dealOpportunity.PipelineId ?? 0;
             newDeal.Stage = dealOpportunity.StageId;
-            newDeal.Account = (dealOpportunity.CompanyId == null) ? 0 : dealOpportunity.CompanyId ?? default(int);
-            newDeal.Contact = (dealOpportunity.ContactId == null) ? 0 : dealOpportunity.ContactId ?? default(int);
-            newDeal.Value = (dealOpportunity.Value == null) ? 0 : (int)((decimal)dealOpportunity.Value * val100);
+            newDeal.Account = dealOpportunity.CompanyId ?? 0;
+            newDeal.Contact = dealOpportunity.ContactId ?? 0;
+            newDeal.Value = (dealOpportunity.Value == null) ? 0 : (int)((decimal)dealOpportunity.Value * 100);
             newDeal.Currency = dealOpportunity.Currency.ToLower();
             ActiveCampaignClient.SetCancellationToken(cancellationToken);
             // The owner is always the current user. The first call for this instance makes a
@@ -1145,16 +1136,15 @@ namespace SOLRINEX.VeldaTro
         }
         private async Task<bool> AC_EditDeal(DealOpportunity dealOpportunity, CancellationToken cancellationToken)
         {
-            int val100 = 100;
             ACDeal deal = new ACDeal();
             deal.Id = dealOpportunity.Id;
             deal.Title = dealOpportunity.Title;
             // Unlike AC_AddDeal, this throws when PipelineId is null.
             deal.Group = (int)dealOpportunity.PipelineId;
             deal.Stage = dealOpportunity.StageId;
-            deal.Account = (dealOpportunity.CompanyId == null) ? 0 : dealOpportunity.CompanyId ?? default(int);
-            deal.Contact = (dealOpportunity.ContactId == null) ? 0 : dealOpportunity.ContactId ?? default(int);
-            deal.Value = (dealOpportunity.Value == null) ? 0 : (int)((decimal)dealOpportunity.Value * val100);
+            deal.Account = dealOpportunity.CompanyId ?? 0;
+            deal.Contact = dealOpportunity.ContactId ?? 0;
+            deal.Value = (dealOpportunity.Value == null) ? 0 : (int)((decimal)dealOpportunity.Value * 100);
             deal.Currency = dealOpportunity.Currency.ToLower();
             deal.Owner = dealOpportunity.UserId;
             switch (dealOpportunity.Status)
@@ -1184,7 +1174,7 @@ namespace SOLRINEX.VeldaTro
                 foreach (ACTask acTask in acTasks)
                 {
                     var activity = new SOLRINEX.VeldaTro.Activity();
-                    activity.Id = (int)acTask.Id;
+                    activity.Id = acTask.Id;
                     activity.Title = acTask.Title;
                     activity.DueDate = acTask.DueDate;
                     activity.Type = AC_GetTaskType((int)acTask.DealTasktype);
@@ -1235,7 +1225,7 @@ namespace SOLRINEX.VeldaTro
             var service = new ACTaskEntityService<ACTask>(ActiveCampaignClient);
             var acActivity = await service.GetTask(TaskId);
             var activity = new SOLRINEX.VeldaTro.Activity();
-            activity.Id = (int)acActivity.Id;
+            activity.Id = acActivity.Id;
             activity.Title = acActivity.Title;
             // Throws when the task has no due date.
             activity.DueDate = ((DateTime)acActivity.DueDate).ToLocalTime();
@@ -1329,7 +1319,7 @@ namespace SOLRINEX.VeldaTro
             }
             if (Activity.Type != null)
             {
-                acTask.DealTasktype = AC_GetTaskTypeID((string)Activity.Type);
+                acTask.DealTasktype = AC_GetTaskTypeID(Activity.Type);
             }
             if (Activity.Title != null)
             {
@@ -1341,11 +1331,11 @@ namespace SOLRINEX.VeldaTro
             }
             if (Activity.UserId != null)
             {
-                acTask.User = (int)Activity.UserId;
+                acTask.User = Activity.UserId;
             }
             if (Activity.AssigneeId != null)
             {
-                acTask.Assignee = (int)Activity.AssigneeId;
+                acTask.Assignee = Activity.AssigneeId;
             }
             if (Activity.AssignedDate != null)
             {
@@ -1371,8 +1361,7 @@ namespace SOLRINEX.VeldaTro
             if (Activity.DueDate != null)
             {
                 var duedate = ((DateTime)Activity.DueDate).ToUniversalTime();
-                // Same value as duedate; the end date is computed from duedate.
-                acTask.DueDate = ((DateTime)Activity.DueDate).ToUniversalTime();
+                acTask.DueDate = duedate;
                 if (Activity.duration != null)
                 {
                     acTask.Edate = duedate.Add((TimeSpan)Activity.duration);
@@ -1384,7 +1373,7 @@ namespace SOLRINEX.VeldaTro
             }
             if (Activity.Type != null)
             {
-                acTask.DealTasktype = AC_GetTaskTypeID((string)Activity.Type);
+                acTask.DealTasktype = AC_GetTaskTypeID(Activity.Type);
             }
             if (Activity.Title != null)
             {
@@ -1396,11 +1385,11 @@ namespace SOLRINEX.VeldaTro
             }
             if (Activity.UserId != null)
             {
-                acTask.User = (int)Activity.UserId;
+                acTask.User = Activity.UserId;
             }
             if (Activity.AssigneeId != null)
             {
-                acTask.Assignee = (int)Activity.AssigneeId;
+                acTask.Assignee = Activity.AssigneeId;
             }
             if (Activity.AssignedDate != null)
             {
@@ -1757,7 +1746,7 @@ namespace SOLRINEX.VeldaTro
             append.CompanyId = (pdDeal.org_id == null) ? 0 : pdDeal.org_id.Id;
             append.ContactId = (pdDeal.person_id == null) ? 0 : pdDeal.person_id.Id;
             append.Probability = pdDeal.probability;
-            append.UserId = (int)pdDeal.UserId.Id;
+            append.UserId = pdDeal.UserId.Id;
             append.Currency = pdDeal.Currency.ToUpper();
             append.ExpectedCloseDate = pdDeal.expected_close_date;
             switch (pdDeal.status)
@@ -1810,7 +1799,7 @@ namespace SOLRINEX.VeldaTro
             editedDeal.org_id = dealOpportunity.CompanyId;
             editedDeal.person_id = dealOpportunity.ContactId;
             editedDeal.expected_close_date = dealOpportunity.ExpectedCloseDate;
-            editedDeal.value = ((dealOpportunity.Value == null) ? (decimal)0 : (decimal)dealOpportunity.Value);
+            editedDeal.value = dealOpportunity.Value ?? 0;
             // The status name is lowercased, for example Won becomes "won", which is the string
             // PD_GetDeal reads back.
             editedDeal.status = dealOpportunity.Status.ToString().ToLower();
@@ -2053,17 +2042,15 @@ namespace SOLRINEX.VeldaTro
         {
             PipedriveClient.SetCancellationToken(cancellationToken);
             List<Field> fields = new List<Field>();
-            IReadOnlyList<SOLRINEX.PipedriveApi.Field> orgFields = new List<SOLRINEX.PipedriveApi.Field>();
             var orgservice = new OrganizationFieldEntityService<SOLRINEX.PipedriveApi.Field>(PipedriveClient);
-            orgFields = await orgservice.GetAllAsync();
+            IReadOnlyList<SOLRINEX.PipedriveApi.Field> orgFields = await orgservice.GetAllAsync();
             foreach (SOLRINEX.PipedriveApi.Field f in orgFields)
             {
                 fields.Add(PD_AssignField("Organization", f));
             }
 
-            IReadOnlyList<SOLRINEX.PipedriveApi.Field> pFields = new List<SOLRINEX.PipedriveApi.Field>();
             var pservice = new PersonFieldEntityService<SOLRINEX.PipedriveApi.Field>(PipedriveClient);
-            pFields = await pservice.GetAllAsync();
+            IReadOnlyList<SOLRINEX.PipedriveApi.Field> pFields = await pservice.GetAllAsync();
             foreach (SOLRINEX.PipedriveApi.Field f in pFields)
             {
                 // A phone field becomes four entries, one per label. Each key has "+label" added,
@@ -2081,9 +2068,8 @@ namespace SOLRINEX.VeldaTro
                 }
             }
 
-            IReadOnlyList<SOLRINEX.PipedriveApi.Field> dFields = new List<SOLRINEX.PipedriveApi.Field>();
             var dservice = new DealFieldEntityService<SOLRINEX.PipedriveApi.Field>(PipedriveClient);
-            dFields = await dservice.GetAllAsync();
+            IReadOnlyList<SOLRINEX.PipedriveApi.Field> dFields = await dservice.GetAllAsync();
             foreach (SOLRINEX.PipedriveApi.Field f in dFields)
             {
                 fields.Add(PD_AssignField("Deal", f));
@@ -2297,7 +2283,7 @@ namespace SOLRINEX.VeldaTro
         private async Task<string> GetEnumText(string resource, string FieldId, string sval, CancellationToken cancellationToken)
         {
             PipedriveClient.SetCancellationToken(cancellationToken);
-            IReadOnlyList<SOLRINEX.PipedriveApi.Field> pdFields = new List<SOLRINEX.PipedriveApi.Field>();
+            IReadOnlyList<SOLRINEX.PipedriveApi.Field> pdFields;
             switch (resource)
             {
                 case "Organization":
@@ -2401,8 +2387,7 @@ namespace SOLRINEX.VeldaTro
                 var append = ParseAddress(item);
                 qwAddressList.Add(append);
             }
-            DataTable addressGroupTable = new DataTable();
-            addressGroupTable = addressGroups.AddressGroupTable;
+            DataTable addressGroupTable = addressGroups.AddressGroupTable;
             if (CompanyId != 0 && (addressGroupTable.Select($"Entity = 'Organization'")).Length > 0)
             {
                 var JFields = await new OrganizationEntityService<Organization>(PipedriveClient).GetJsonByID(CompanyId);
@@ -2845,8 +2830,7 @@ namespace SOLRINEX.VeldaTro
         /// </summary>
         public string ResourceHandler(string resourcekey)
         {
-            string result = null;
-            result = ResourceManager.GetString(resourcekey);
+            string result = ResourceManager.GetString(resourcekey);
             if (result == null)
             {
                 result = GeneralResourceManager.GetString(resourcekey);
@@ -2858,8 +2842,7 @@ namespace SOLRINEX.VeldaTro
         }
         public object ResourceObjectHandler(string resourcekey)
         {
-            object result = null;
-            result = ResourceManager.GetObject(resourcekey);
+            object result = ResourceManager.GetObject(resourcekey);
             if (result == null)
             {
                 result = GeneralResourceManager.GetObject(resourcekey);
