@@ -10,7 +10,7 @@ namespace SOLRINEX.Tests
     /// <summary>
     /// Settings, mappings, address groups and the quote, on the QuoteWerks stand-in.
     /// </summary>
-    public class HostJobTests
+    public class HostTests
     {
         private static CRMManager Manager(QuoteWerks.Application app, string crmName, string account)
         {

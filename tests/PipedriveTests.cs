@@ -15,12 +15,12 @@ namespace SOLRINEX.Tests
     }
 
     /// <summary>
-    /// CRMManager's Pipedrive jobs, end to end through the 003 library against the Pipedrive
-    /// stand-in, started in-process with the small data below. They run west of UTC (Mono reads
-    /// the zone from TZ), alone, so that no other test sees the changed zone.
+    /// CRMManager with Pipedrive, end to end through the SOLRINEX.PipedriveApi library against the
+    /// Pipedrive stand-in, started in-process with the small data below. They run west of UTC (Mono
+    /// reads the zone from TZ), alone, so that no other test sees the changed zone.
     /// </summary>
     [Collection("Local time")]
-    public class PipedriveJobTests : IDisposable
+    public class PipedriveTests : IDisposable
     {
         private const string Token = "test-token";
 
@@ -111,7 +111,7 @@ namespace SOLRINEX.Tests
         private readonly CRMManager _crm;
         private readonly string _zone = Environment.GetEnvironmentVariable("TZ");
 
-        public PipedriveJobTests()
+        public PipedriveTests()
         {
             Environment.SetEnvironmentVariable("TZ", "America/Chicago");
             TimeZoneInfo.ClearCachedData();

@@ -13,10 +13,10 @@ using Xunit;
 namespace SOLRINEX.Tests
 {
     /// <summary>
-    /// CRMManager's ActiveCampaign jobs, end to end through the ActiveCampaignApi library against
+    /// CRMManager with ActiveCampaign, end to end through the ActiveCampaignApi library against
     /// the stand-in server started in-process with the small data below.
     /// </summary>
-    public class ActiveCampaignJobTests : IDisposable
+    public class ActiveCampaignTests : IDisposable
     {
         private const string Token = "test-token";
 
@@ -81,7 +81,7 @@ namespace SOLRINEX.Tests
         private readonly CRMManager _crm;
         private readonly CancellationToken _none = CancellationToken.None;
 
-        public ActiveCampaignJobTests()
+        public ActiveCampaignTests()
         {
             var settings = new VeldaTroSettings(_app);
             settings.CRMName = "ActiveCampaign";
@@ -116,7 +116,6 @@ namespace SOLRINEX.Tests
             };
         }
 
-        // Job 7
         [Fact]
         public async Task ConnectionRefusesAWrongTokenAndLoadsTaskTypes()
         {
@@ -131,7 +130,6 @@ namespace SOLRINEX.Tests
             Assert.Equal("Call", (await _crm.GetActivitiesForDeal(1, _none)).Single().Type);
         }
 
-        // Job 8
         [Fact]
         public async Task ListsUsersAndTheCurrentUser()
         {
@@ -141,7 +139,6 @@ namespace SOLRINEX.Tests
             Assert.Equal(1, await _crm.GetCurrentUser(_none));
         }
 
-        // Job 9
         [Fact]
         public async Task SearchesContactsByNameAndEmail()
         {
@@ -152,7 +149,6 @@ namespace SOLRINEX.Tests
             Assert.Empty(await _crm.ContactSearch("nobody", LookupType.Contact, _none));
         }
 
-        // Job 10
         [Fact]
         public async Task ListsOpenDealsThenAddsADealAndEditsItToWon()
         {
@@ -174,7 +170,6 @@ namespace SOLRINEX.Tests
             Assert.DoesNotContain(await _crm.GetDealsOpps(2, 2, _none), d => d.Id == added.Id);
         }
 
-        // Job 11
         [Fact]
         public async Task ReadsAddressesFromAccountContactAndDealFields()
         {
@@ -192,7 +187,6 @@ namespace SOLRINEX.Tests
                 new[] { addresses[1].Address1, addresses[1].City, addresses[2].Address1, addresses[2].City });
         }
 
-        // Job 12
         [Fact]
         public async Task ListsPipelinesAndTheStagesOfOne()
         {
@@ -201,7 +195,6 @@ namespace SOLRINEX.Tests
             Assert.Equal("Due", (await _crm.GetStagesForPipeline(2, _none)).Single().Name);
         }
 
-        // Job 13
         [Fact]
         public async Task AddsListsReadsCompletesAndDeletesATask()
         {
@@ -225,7 +218,6 @@ namespace SOLRINEX.Tests
             Assert.Empty(await crm.GetActivitiesForDeal(3, _none));
         }
 
-        // Job 14
         [Fact]
         public async Task AddsANoteToTheDeal()
         {
@@ -237,7 +229,6 @@ namespace SOLRINEX.Tests
             Assert.Contains("Deal with id 99", refused.Message);
         }
 
-        // Job 15
         [Fact]
         public async Task ListsAccountContactBuiltInDealAndCustomDealFields()
         {
@@ -251,7 +242,6 @@ namespace SOLRINEX.Tests
                 "Deal value Value currency False", "Deal currency Currency text False", "Deal 1 Install Date date True" }, fields.Skip(14).Take(6));
         }
 
-        // Job 16
         [Fact]
         public async Task ReadsMappedFieldsFromAccountContactAndDeal()
         {
@@ -276,7 +266,6 @@ namespace SOLRINEX.Tests
             Assert.Equal(new DateTime(2024, 9, 30), read["Deal 1"].DateValue.Value.ToUniversalTime());
         }
 
-        // Job 17
         [Fact]
         public async Task WritesMappedFieldsBackToTheCrm()
         {
@@ -301,7 +290,6 @@ namespace SOLRINEX.Tests
             Assert.Equal("9999", (string)Stored("accountCustomFieldData", "accountId", 1, "customFieldId", 9));
         }
 
-        // Job 19
         [Fact]
         public async Task TracksAnEventOnceAndRefusesTheSameNameAgain()
         {
@@ -312,7 +300,6 @@ namespace SOLRINEX.Tests
             Assert.Contains("already being tracked", again.Message);
         }
 
-        // Job 20
         [Fact]
         public async Task CancelStopsTheCallUntilTheTokenIsCleared()
         {
@@ -326,8 +313,6 @@ namespace SOLRINEX.Tests
             _crm.ClearCancellationToten();
             Assert.Single(await _crm.ContactSearch("alice", LookupType.Contact, _none));
         }
-
-        // Rules the jobs rest on
 
         [Fact]
         public async Task AnAccountAddressWithOnlyACountryIsKeptAndAnEmptyOneDropped()
