@@ -19,9 +19,7 @@ namespace SOLRINEX.PipedriveApi.Serializer
             if (value != null)
             {
                 TimeSpan v = (TimeSpan)value;
-                string hourminutestr = v.ToString(TimeSpanFormatString) ?? "";
-
-                writer.WriteValue(hourminutestr);
+                writer.WriteValue(v.ToString(TimeSpanFormatString));
             }
             else
             {

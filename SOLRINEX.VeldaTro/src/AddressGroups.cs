@@ -69,21 +69,21 @@ namespace SOLRINEX.VeldaTro
             AddressGroupTable.Columns.Add(new System.Data.DataColumn("FaxExtFieldName"));
 
             // Load the Address Groups from system settings
-            string sys = _QWApp.SystemSettingRead("VeldaTro", "AddressGroups");
+            string savedXml = _QWApp.SystemSettingRead("VeldaTro", "AddressGroups");
             // The saved setting wins over the CRM default, which is read only when nothing is
             // saved. When both are empty the table keeps its columns and has no rows.
-            if (sys != "" || _CRMManager.AddressGroupDefault != "")
+            if (savedXml != "" || _CRMManager.AddressGroupDefault != "")
             {
                 XmlDocument doc = new System.Xml.XmlDocument();
                 // Malformed XML makes LoadXml throw an XmlException, which escapes the
                 // constructor.
-                if (sys == "")
+                if (savedXml == "")
                 {
                     doc.LoadXml(_CRMManager.AddressGroupDefault);
                 }
                 else
                 {
-                    doc.LoadXml(sys);
+                    doc.LoadXml(savedXml);
                 }
 
                 // Only AddressGroup elements directly under an AddressGroups root are read. Any
