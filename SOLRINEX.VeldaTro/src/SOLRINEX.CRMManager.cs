@@ -1283,8 +1283,8 @@ namespace SOLRINEX.VeldaTro
             try
             {
                 Dictionary<int, string> result = new Dictionary<int, string>();
-                var services = new ACTaskTypeEntityService<ACTaskType>(ActiveCampaignClient);
-                var tasktypes = await services.GetAll();
+                var service = new ACTaskTypeEntityService<ACTaskType>(ActiveCampaignClient);
+                var tasktypes = await service.GetAll();
                 foreach (ACTaskType t in tasktypes)
                 {
                     result.Add(t.Id, t.Title);
